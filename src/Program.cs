@@ -95,7 +95,7 @@ namespace BannerOnline.Launcher
 
             // The hall: the game's own splash filling the window.
             using (var s = typeof(LauncherForm).Assembly.GetManifestResourceStream("BannerOnline.Launcher.Background.jpg"))
-                if (s != null) { BackgroundImage = Image.FromStream(s); BackgroundImageLayout = ImageLayout.Stretch; }
+                if (s != null) { BackgroundImage = new Bitmap(Image.FromStream(s)); BackgroundImageLayout = ImageLayout.Stretch; }
 
             _server.SetBounds(ClientSize.Width - 236, 16, 220, 30);
             _server.TextAlign = ContentAlignment.MiddleCenter;

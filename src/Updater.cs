@@ -31,7 +31,7 @@ public sealed class Updater
 	/// Base for every request: the list, its signature, the status page, and file contents served
 	/// under /files/ by their SHA-256.
 	/// </summary>
-	public const string Server = "http://203.0.113.10";
+	public static readonly string Server = Environment.GetEnvironmentVariable("BANNER_SERVER") ?? "http://203.0.113.10";
 	public const string LauncherFile = "BannerLauncher.exe";
 
 	/// <summary>
