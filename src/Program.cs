@@ -93,7 +93,8 @@ namespace BannerOnline.Launcher
             // If the icon can't be read, the form keeps the default icon.
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
-            // The hall: the game's own splash filling the window.
+            // The hall: the game's own splash filling the window. GDI+ reads an image from its
+            // stream as it draws, so the window keeps a copy made while the stream is open.
             using (var s = typeof(LauncherForm).Assembly.GetManifestResourceStream("BannerOnline.Launcher.Background.jpg"))
                 if (s != null) { BackgroundImage = new Bitmap(Image.FromStream(s)); BackgroundImageLayout = ImageLayout.Stretch; }
 
