@@ -126,18 +126,13 @@ public sealed class Site
 				"/manifest.txt" => Manifest,
 				"/manifest.sig" => Encoding.ASCII.GetBytes(Signature),
 				"/status/status.json" => Encoding.UTF8.GetBytes($"{{\"up\":true,\"players\":{Players},\"time\":{now}}}"),
-				_ => null,
+				_ => path.StartsWith("/files/", StringComparison.Ordinal) && _files.TryGetValue(path.Substring(7), out string file)
+					? File.ReadAllBytes(file) : null,
 			};
 			if (body != null)
 			{
 				response.ContentLength64 = body.Length;
 				response.OutputStream.Write(body, 0, body.Length);
-			}
-			else if (path.StartsWith("/files/", StringComparison.Ordinal) && _files.TryGetValue(path.Substring(7), out string file))
-			{
-				using var input = File.OpenRead(file);
-				response.ContentLength64 = input.Length;
-				input.CopyTo(response.OutputStream);
 			}
 			else response.StatusCode = 404;
 			response.Close();
