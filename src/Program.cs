@@ -266,10 +266,11 @@ namespace BannerOnline.Launcher
 
                 _status.Text = full ? "Checking every file…" : "Checking your files…";
                 // A local copy, so the worker thread uses this manifest even if `_manifest` is
-                // replaced meanwhile.
+                // replaced meanwhile. The reporter is made here, so its progress runs on this thread.
                 var manifest = _manifest;
+                var progress = Reporter();
                 var missing = await Task.Run(delegate
-                    { return Updater.Missing(manifest, full, Reporter(), _cancel.Token); });
+                    { return Updater.Missing(manifest, full, progress, _cancel.Token); });
 
                 // When nothing is missing, files left over from earlier versions are removed and
                 // Play starts the game.

@@ -179,7 +179,7 @@ public sealed class LauncherTests : IClassFixture<SiteFixture>
 	public void Window_ShowsTheReleaseNotesRepairsAndStartsTheGame()
 	{
 		Show(auto: true);
-		bool repaired = false;
+		bool repaired = false, offTheWindowsThread = false;
 		Show(auto: false, form =>
 		{
 			var play = Get<Button>(form, "_play");
@@ -190,12 +190,15 @@ public sealed class LauncherTests : IClassFixture<SiteFixture>
 				Assert.Equal(File.ReadAllText(Release("notes.txt")), Get<RichTextBox>(form, "_notes").Text);
 				Assert.Equal("The game is up to date.", Get<Label>(form, "_status").Text);
 				repaired = true;
+				var ui = Thread.CurrentThread;
+				Get<Label>(form, "_status").TextChanged += delegate { offTheWindowsThread |= Thread.CurrentThread != ui; };
 				Get<Button>(form, "_repair").PerformClick();
 				return;
 			}
 			Assert.Equal("Every file checked: the game is ready.", Get<Label>(form, "_status").Text);
 			play.PerformClick();
 		});
+		Assert.False(offTheWindowsThread, "Repair's progress set the status line off the window's thread.");
 		for (int i = 0; i < 100 && !File.Exists(Game("played.log")); i++) Thread.Sleep(100);
 		Assert.Contains("started in " + Game("").TrimEnd(Path.DirectorySeparatorChar), File.ReadAllText(Game("played.log")));
 	}
@@ -346,5 +349,7 @@ public sealed class LauncherTests : IClassFixture<SiteFixture>
 		File.SetLastWriteTimeUtc(pak, written);
 		Assert.Empty(Updater.Missing(manifest, false, null, CancellationToken.None));
 		Assert.Equal("game/data/world.pak", Assert.Single(Updater.Missing(manifest, true, null, CancellationToken.None)).Path);
+		// What Repair found stays found for the quick check that Update runs.
+		Assert.Equal("game/data/world.pak", Assert.Single(Updater.Missing(manifest, false, null, CancellationToken.None)).Path);
 	}
 }
