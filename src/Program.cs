@@ -79,7 +79,7 @@ namespace BannerOnline.Launcher
         static readonly Color Green = Color.FromArgb(110, 200, 120);
         static readonly Color Red = Color.FromArgb(220, 100, 90);
 
-        public LauncherForm(bool auto = false) : base()
+        public LauncherForm(bool auto = false)
         {
             _auto = auto;
             Text = "Banner Online";
