@@ -233,8 +233,8 @@ public sealed class Updater
 		foreach (FileEntry f in m.GameFiles)
 		{
 			cancel.ThrowIfCancellationRequested();
-			string full_path = FullPath(f.Path);
-			var info = new FileInfo(full_path);
+			string fullPath = FullPath(f.Path);
+			var info = new FileInfo(fullPath);
 			// The size check comes first because it needs no hashing; no record is written for
 			// these files.
 			if (!info.Exists || info.Length != f.Size)
@@ -248,8 +248,8 @@ public sealed class Updater
 			}
 			else
 			{
-				progress?.Report((done, total, $"Checking {Path.GetFileName(full_path)}"));
-				string sha = Sha256File(full_path);
+				progress?.Report((done, total, $"Checking {Path.GetFileName(fullPath)}"));
+				string sha = Sha256File(fullPath);
 				// The hash of what is on disk is recorded even when it mismatches, so an unchanged
 				// file isn't hashed again next run.
 				state[f.Path] = new Seen(info.Length, info.LastWriteTimeUtc.Ticks, sha);
